@@ -254,7 +254,7 @@ public static class ReceiptParser
             return gv;
         // A quantity as its own token — a comma-grouped number is a price,
         // and a fraction is not a count.
-        return NumberRe.Matches(normLine)
+        return NumberRe.Matches(normLine).Cast<Match>()
             .Where(n => !n.Value.Contains(',') && !n.Value.Contains('٬'))
             .Select(n => ParseNum(n.Value))
             .FirstOrDefault(v => v is > 0 and < 100 && v == Math.Floor(v.Value));
@@ -378,7 +378,7 @@ public static class ReceiptParser
     private static bool LooksLikeItem(string normLine) =>
         !SkipWords.IsMatch(normLine)
         && Regex.Matches(normLine, @"\p{L}").Count >= 3
-        && NumberRe.Matches(normLine).Any(n => ParseNum(n.Value) >= 1000);
+        && NumberRe.Matches(normLine).Cast<Match>().Any(n => ParseNum(n.Value) >= 1000);
 
     /// <summary>
     /// Detects a menu priced in toman on a receipt printed in rial: counts the

@@ -65,7 +65,7 @@ public sealed class PrinterBridge : IDisposable
         while (!ct.IsCancellationRequested)
         {
             TcpClient client;
-            try { client = await listener!.AcceptTcpClientAsync(ct); }
+            try { client = await listener!.AcceptTcpClientAsync(); }
             catch (OperationCanceledException) { break; }
             catch (ObjectDisposedException) { break; }
             catch (SocketException) { continue; }
@@ -251,7 +251,7 @@ public sealed class PrinterBridge : IDisposable
 
             // Keep the file readable by a human: once it is long, keep the most recent 300 lines.
             var all = File.ReadAllLines(HistoryFile);
-            if (all.Length > 500) File.WriteAllLines(HistoryFile, all[^300..]);
+            if (all.Length > 500) File.WriteAllLines(HistoryFile, all.Skip(all.Length - 300));
         }
         catch (IOException) { }
     }
