@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
+using PelviTor.Desktop.Receipt;
 
 namespace PelviTor.Desktop.Pos;
 
@@ -122,8 +123,9 @@ public static class PosSources
         if (rows.Count == 0) return [];
         var separator = new[] { ',', ';', '\t' }.OrderByDescending(c => rows[0].Count(ch => ch == c)).First();
         var header = Fields(rows[0], separator);
+        // Exports in windows-1256 carry Arabic yeh and kaf where the cashier types the Persian letters.
         var index = CsvColumns.ToDictionary(c => c, c =>
-            header.FindIndex(h => h.Equals(source.Columns?.GetValueOrDefault(c) ?? c, StringComparison.OrdinalIgnoreCase)));
+            header.FindIndex(h => ReceiptParser.Normalize(h) == ReceiptParser.Normalize(source.Columns?.GetValueOrDefault(c) ?? c)));
         return rows.Skip(1)
             .Select(r => Fields(r, separator))
             .Select(f => SaleLine.FromRow(index.Where(c => c.Value >= 0 && c.Value < f.Count)
