@@ -16,6 +16,17 @@ public class ReceiptTests : Fixture
         Assert.True(parsed.HasTotal);
     }
 
+    [Fact]
+    public void Sample_receipt_reads_back_as_one_of_each_menu_name()
+    {
+        var sample = ReceiptRenderer.SampleReceipt(["لاته", "اسپرسو", "کیک شکلاتی"]);
+
+        var parsed = PrinterBridge.Read(ReceiptRenderer.ToEscPosText(sample), Menu, "test");
+
+        Assert.Equal([("لاته", 1m), ("اسپرسو", 1m)], parsed.Items.Select(i => (i.Name, i.Qty)));
+        Assert.True(parsed.HasTotal);
+    }
+
     PrinterBridge Bridge(bool requireTotal = true, bool printerWorks = true) =>
         new(new PosSource { Type = "printer", Printer = "BIXOLON SRP-E300", RequireTotal = requireTotal }, Path.Combine(Dir, "receipts"),
             _ => printerWorks ? Task.CompletedTask : throw new IOException("printer offline"));
