@@ -126,7 +126,7 @@ public sealed class PosSyncer : IDisposable
             var lines = rows.Select(SaleLine.FromRow).OfType<SaleLine>().ToList();
             if (lines.Count > 0) result.Add(await api.SendAsync(Config.SourceKey(), lines, cts.Token));
             sent += lines.Count;
-            state.After = Math.Max(state.After, rows.Max(r => Convert.ToInt64(r["id"])));
+            state.After = Past(state.After, rows);
             SaveState(state);
             if (rows.Count < ReadLimit) return sent;
         }
@@ -181,10 +181,13 @@ public sealed class PosSyncer : IDisposable
         else if (Config.Source.Type != "printer")
             for (var rows = PosSources.ReadSql(Config.Source, state.After, ReadLimit); rows.Count > 0;
                  rows = PosSources.ReadSql(Config.Source, state.After, ReadLimit))
-                state.After = Math.Max(state.After, rows.Max(r => Convert.ToInt64(r["id"])));
+                state.After = Past(state.After, rows);
         SaveState(state);
         PosLog.Write($"history skipped · after {state.After}, {state.Files.Count} files");
     }
+
+    /// <summary>The position once these rows are done: the highest id read.</summary>
+    private static long Past(long after, List<Dictionary<string, object?>> rows) => Math.Max(after, rows.Max(r => Convert.ToInt64(r["id"])));
 
     private SyncState LoadState() =>
         File.Exists(StateFile) ? JsonSerializer.Deserialize<SyncState>(File.ReadAllText(StateFile), PosConfig.Json) ?? new() : new();
