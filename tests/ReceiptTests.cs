@@ -27,6 +27,16 @@ public class ReceiptTests : Fixture
         Assert.True(parsed.HasTotal);
     }
 
+    [Fact]
+    public void Text_receipt_printed_in_utf8_is_read_as_utf8()
+    {
+        var data = ReceiptRenderer.ToEscPosText(["لاته   2   240,000", "کیک شکلاتی   1   95,000", "جمع کل: 335,000"], 65001);
+
+        var parsed = PrinterBridge.Read(data, Menu, "test");
+
+        Assert.Equal([("لاته", 2m), ("کیک شکلاتی", 1m)], parsed.Items.Select(i => (i.Name, i.Qty)));
+    }
+
     PrinterBridge Bridge(bool requireTotal = true, bool printerWorks = true) =>
         new(new PosSource { Type = "printer", Printer = "BIXOLON SRP-E300", RequireTotal = requireTotal }, Path.Combine(Dir, "receipts"),
             _ => printerWorks ? Task.CompletedTask : throw new IOException("printer offline"));

@@ -102,6 +102,10 @@ public class SyncTests : Fixture
         StartServer(port);
         var status = Next(syncer, syncer.SyncNow);
         Assert.Equal((PosState.Ok, 3), (status.State, status.SentToday));
+
+        // With no new sale the poll still asks the server.
+        StopServer();
+        Assert.Equal(PosState.Offline, Next(syncer, syncer.SyncNow).State);
     }
 
     [Fact]

@@ -88,6 +88,7 @@ public sealed class PosSyncer : IDisposable
                 sentToday += sent;
                 PosLog.Write($"sent {sent} · {result}");
             }
+            if (sent == 0) await api.PingAsync(cts.Token);   // nothing sent: still ask the server before saying it is reachable
             Set(PosState.Ok, sent > 0 ? Ui.Fa(sent) + " قلم فرستاده شد" : "وصل است، فروش تازه‌ای نیست");
         }
         catch (PosServerException e) when (e.Status == HttpStatusCode.Unauthorized)

@@ -95,7 +95,8 @@ public static class ReceiptParser
         var decodings = new List<string>();
         try { decodings.Add(new UTF8Encoding(false, true).GetString(bytes)); }
         catch (DecoderFallbackException) { }
-        foreach (var cp in new[] { 1256, 864, 720 })
+        // Valid UTF-8 holding non-ASCII text is UTF-8: its two-byte letters read as 1256 would outscore it.
+        foreach (var cp in decodings.Any(s => s.Any(c => c > 0x7F)) ? Array.Empty<int>() : new[] { 1256, 864, 720 })
         {
             try { decodings.Add(Encoding.GetEncoding(cp).GetString(bytes)); }
             catch (ArgumentException) { }

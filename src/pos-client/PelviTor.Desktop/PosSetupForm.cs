@@ -305,6 +305,7 @@ public sealed class PosSetupForm : Form
         rbPrinter.Checked = true;
 
         var testRow = Row(Btn("آزمایش و پیش‌نمایش", async (_, _) => await TestSourceAsync()));
+        testRow.Dock = DockStyle.Top;
 
         p.Controls.Add(preview);
         p.Controls.Add(testResult);
