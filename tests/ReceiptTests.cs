@@ -25,6 +25,15 @@ public class ReceiptTests : Fixture
 
         Assert.Equal([("لاته", 1m), ("اسپرسو", 1m)], parsed.Items.Select(i => (i.Name, i.Qty)));
         Assert.True(parsed.HasTotal);
+        Assert.Equal([50, 37, 32], new[] { 1256, 864, 720 }.Select(cp => EscPos.Decode(ReceiptRenderer.ToEscPosText(sample, cp)).CodeTable));
+    }
+
+    [Fact]
+    public void Receipt_in_rial_with_prices_only_reads_against_a_menu_in_rial()
+    {
+        var parsed = PrinterBridge.Read(ReceiptRenderer.ToEscPosText(["لاته   240,000", "اسپرسو   70,000", "جمع کل: 310,000 ریال"]), Menu, "test");
+
+        Assert.Equal([("لاته", 2m), ("اسپرسو", 1m)], parsed.Items.Select(i => (i.Name, i.Qty)));
     }
 
     [Fact]
@@ -104,6 +113,9 @@ public class ReceiptTests : Fixture
         WriteMenu();
         await bridge.Process(ReceiptRenderer.ToEscPosText(["شماره فیش: 1", "لاته   1   120,000", "جمع کل: 120,000"]));
         await bridge.Process(ReceiptRenderer.ToEscPosText(["شماره فیش: 2", "اسپرسو   2   140,000", "جمع کل: 140,000"]));
+
+        // A line cut short by a crash mid-write.
+        File.AppendAllText(bridge.HistoryFile, "{\"at\": \"2026-12-11T10:05:00\", \"sta\n");
 
         using var form = new ReceiptsForm(bridge.HistoryFile);
         var rows = form.Controls.OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>().ToList();

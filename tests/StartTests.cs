@@ -26,6 +26,18 @@ public class StartTests : Fixture
             form.Show();
             Assert.False(form.Visible);
         }
+
+        // A pos.json cut short still opens «تنظیمات صندوق», empty, to set it up again.
+        File.WriteAllText(AppPaths.PosConfigFile, "{ \"tokenProtected\": \"AQAAAN");
+        using (var form = new MainForm(settings, startHidden: false, devTools: false))
+        using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+        {
+            PosSetupForm? opened = null;
+            timer.Tick += (_, _) => { opened ??= Application.OpenForms.OfType<PosSetupForm>().FirstOrDefault(); opened?.Close(); };
+            timer.Start();
+            form.Controls.OfType<StatusStrip>().Single().Items.OfType<ToolStripButton>().Single(b => b.Text == "تنظیمات صندوق").PerformClick();
+            Assert.NotNull(opened);
+        }
     }
 
     [Fact]

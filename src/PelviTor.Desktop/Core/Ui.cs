@@ -12,9 +12,9 @@ public static class Ui
 
     public static Font Font(float size, FontStyle style = FontStyle.Regular) => new("Tahoma", size, style);
 
-    /// <summary>A number in Persian digits.</summary>
-    public static string Fa(long number) =>
-        new(number.ToString(System.Globalization.CultureInfo.InvariantCulture).Select(c => c is >= '0' and <= '9' ? (char)('۰' + c - '0') : c).ToArray());
+    /// <summary>A number in Persian digits, a fraction after the Persian decimal mark.</summary>
+    public static string Fa(decimal number) =>
+        new(number.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture).Select(c => c is >= '0' and <= '9' ? (char)('۰' + c - '0') : c == '.' ? '٫' : c).ToArray());
 
     public static string OfflinePage(string url) =>
         "<!doctype html><html dir=\"rtl\" lang=\"fa\"><head><meta charset=\"utf-8\"><title>دپوسمارت</title></head>" +

@@ -172,8 +172,11 @@ public static class EscPos
                     return p + 5 + U16(p + 3);
                 case 0x70:
                     return p + 4;
-                case 0x71:
-                    return p + 3;
+                case 0x71: // FS q: n NV bit images, each x, y and x*y*8 bytes
+                    long q = p + 3;
+                    for (var i = 0; i < U8(p + 2) && q < d.Length; i++)
+                        q += 4 + 8L * U16((int)q) * U16((int)q + 2);
+                    return (int)Math.Min(q, d.Length);
                 case 0x21 or 0x2D or 0x43 or 0x53 or 0x57: return p + 3;
             }
             return p + 2;

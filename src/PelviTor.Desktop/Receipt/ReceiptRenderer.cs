@@ -93,13 +93,13 @@ public static class ReceiptRenderer
 
     /// <summary>
     /// ESC/POS *text*, for printers with a built-in code page for the text: ESC t selects
-    /// the printer's code page, ESC a 2 right-aligns each line, LF prints, GS V cuts.
+    /// the printer's table for the code page (50 for 1256, 37 for 864, 32 for 720), ESC a 2 right-aligns each line, LF prints, GS V cuts.
     /// </summary>
     public static byte[] ToEscPosText(IReadOnlyList<string> lines, int codePage = 1256)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var enc = codePage == 65001 ? (Encoding)new UTF8Encoding(false) : Encoding.GetEncoding(codePage);
-        var data = new List<byte> { 0x1B, (byte)'@', 0x1B, (byte)'t', 50 };
+        var data = new List<byte> { 0x1B, (byte)'@', 0x1B, (byte)'t', (byte)(codePage switch { 864 => 37, 720 => 32, _ => 50 }) };
         foreach (var l in lines)
         {
             data.AddRange(new byte[] { 0x1B, (byte)'a', 2 });  // right aligned

@@ -138,9 +138,9 @@ public static class ReceiptParser
         return Regex.Replace(sb.ToString(), @"\s+", " ").Trim();
     }
 
-    /// <summary>Everything but letters and spaces is blanked before a name is
-    /// matched, so digits and punctuation never take part in it.</summary>
-    private static string Letters(string s) => Regex.Replace(s, @"[^\p{L} ]", " ").Trim();
+    /// <summary>Everything but letters, their marks and spaces is blanked before
+    /// a name is matched, so digits and punctuation never take part in it.</summary>
+    private static string Letters(string s) => Regex.Replace(s, @"[^\p{L}\p{Mn} ]", " ").Trim();
 
     /// <summary>Levenshtein edit distance between two strings.</summary>
     private static int Distance(string a, string b)
@@ -383,9 +383,10 @@ public static class ReceiptParser
 
     /// <summary>
     /// Detects a menu priced in toman on a receipt printed in rial: counts the
-    /// lines whose price is a whole multiple (1 to 50) of their menu price at
-    /// face value and at ten times it, and returns 10 when the tenfold reading
-    /// fits more lines, or as many while the receipt mentions rial.
+    /// lines whose price is a whole multiple (1 to 50, one the line itself
+    /// supports if it shows any) of their menu price at face value and at ten
+    /// times it, and returns 10 when the tenfold reading fits more lines, or
+    /// as many while the receipt mentions rial.
     /// </summary>
     private static decimal PriceFactor(List<string> lines, List<string> norm, List<(MenuName Menu, string Key)> menu)
     {
@@ -399,7 +400,7 @@ public static class ReceiptParser
                 var rest = norm[i].Replace(Normalize(m.Name), " ");
                 if (LinePrice(rest) is not { } price || price % (m.Price * factor) != 0) continue;
                 var q = price / (m.Price * factor);
-                if (q >= 1 && q <= 50 && QuantityCandidates(rest).Contains(q)) fits++;
+                if (q >= 1 && q <= 50 && QuantityCandidates(rest) is var c && (c.Count == 0 || c.Contains(q))) fits++;
             }
             return fits;
         }

@@ -532,7 +532,7 @@ public sealed class PosSetupForm : Form
         grid.Columns.Add("تعداد");
         grid.Columns.Add("در منو");
         foreach (var it in items)
-            grid.Rows.Add(it.Name, Ui.Fa((long)it.Qty), it.OnMenu ? "✓" : "—");
+            grid.Rows.Add(it.Name, Ui.Fa(it.Qty), it.OnMenu ? "✓" : "—");
         preview.DataSource = grid;
 
         var printed = ev.Printed ? "رسید چاپ شد" : "رسید چاپ نشد! چاپگر را روشن/وصل کن";

@@ -24,6 +24,7 @@ public sealed class PrinterBridge : IDisposable
 
     private TcpListener? listener;
     private CancellationTokenSource? cts;
+    private readonly object historyLock = new();   // jobs are handled in parallel
 
     /// <summary>Raised after each job has been handled, on the thread that handled it.</summary>
     public event Action<ReceiptEvent>? ReceiptHandled;
@@ -237,6 +238,7 @@ public sealed class PrinterBridge : IDisposable
 
     private void AppendHistory(ReceiptEvent ev)
     {
+        lock (historyLock)
         try
         {
             var entry = new

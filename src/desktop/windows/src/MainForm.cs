@@ -393,7 +393,10 @@ public sealed class MainForm : Form
     {
         ShowFromTray();
         StopBridge();
-        using var dialog = new PosSetupForm(settings.ServerUrl, PosConfig.Load(null), token, name, branch);
+        PosConfig? existing = null;
+        try { existing = PosConfig.Load(null); }
+        catch (Exception) { }   // unreadable: set up afresh, as StartPos treats it
+        using var dialog = new PosSetupForm(settings.ServerUrl, existing, token, name, branch);
         var saved = dialog.ShowDialog(this) == DialogResult.OK;
         StartPos();
         if (saved) web.CoreWebView2?.Reload();

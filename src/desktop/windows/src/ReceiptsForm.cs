@@ -32,14 +32,19 @@ public sealed class ReceiptsForm : Form
         var lines = File.Exists(historyFile) ? File.ReadAllLines(historyFile) : [];
         foreach (var line in lines.Reverse().Where(l => l.Trim().Length > 0))
         {
-            using var doc = JsonDocument.Parse(line);
-            var e = doc.RootElement;
-            string Str(string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-            var items = e.TryGetProperty("items", out var list) && list.ValueKind == JsonValueKind.Array
-                ? string.Join("، ", list.EnumerateArray().Select(i => i.GetProperty("name").GetString() + " × " + Ui.Fa((long)i.GetProperty("qty").GetDecimal())))
-                : "";
-            grid.Rows.Add(e.GetProperty("at").GetDateTime().ToString("yyyy-MM-dd HH:mm"), Str("status"),
-                e.GetProperty("printed").GetBoolean() ? "✓" : "چاپ نشد", Str("number"), items);
+            try
+            {
+                using var doc = JsonDocument.Parse(line);
+                var e = doc.RootElement;
+                string Str(string key) => e.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
+                var items = e.TryGetProperty("items", out var list) && list.ValueKind == JsonValueKind.Array
+                    ? string.Join("، ", list.EnumerateArray().Select(i => i.GetProperty("name").GetString() + " × " + Ui.Fa(i.GetProperty("qty").GetDecimal())))
+                    : "";
+                grid.Rows.Add(e.GetProperty("at").GetDateTime().ToString("yyyy-MM-dd HH:mm"), Str("status"),
+                    e.GetProperty("printed").GetBoolean() ? "✓" : "چاپ نشد", Str("number"), items);
+            }
+            // A line cut short (a crash mid-write) or missing a field is passed over.
+            catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { }
         }
 
         var empty = new Label
