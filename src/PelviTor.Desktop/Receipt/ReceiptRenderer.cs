@@ -93,7 +93,8 @@ public static class ReceiptRenderer
 
     /// <summary>
     /// ESC/POS *text*, for printers with a built-in code page for the text: ESC t selects
-    /// the printer's table for the code page (50 for 1256, 37 for 864, 32 for 720), ESC a 2 right-aligns each line, LF prints, GS V cuts.
+    /// the printer's table for the code page (50 for 1256, 37 for 864, 32 for 720),
+    /// ESC a 2 right-aligns each line, LF prints, GS V cuts.
     /// </summary>
     public static byte[] ToEscPosText(IReadOnlyList<string> lines, int codePage = 1256)
     {
