@@ -2,25 +2,24 @@ using PelviTor.Desktop.Pos;
 
 namespace PelviTor.Desktop.Receipt;
 
-/// <summary>Bir fiskin parse sonucu. Gercek parserin (sonraki asama) donduracegi sozlesme.</summary>
+/// <summary>What <see cref="ReceiptParser.Parse"/> read from one receipt.</summary>
 public sealed class ParsedReceipt
 {
     public List<string>      Lines { get; init; } = new();
     public List<ReceiptItem> Items { get; init; } = new();
-    public string Key  { get; init; } = "";   // firma+BenzersizKey
+    public string Key  { get; init; } = "";   // identifies the receipt across re-reads
     public string Source { get; init; } = "";
-    public string? Number { get; init; }      // GibFaturaNo (OCR/HTML hangisi bulduysa)
-    public string? SoldAt { get; init; }      // tarih yyyy-MM-dd HH:mm
+    public string? Number { get; init; }      // the printed receipt number
+    public string? SoldAt { get; init; }      // the sale time, ISO with the local offset
     public bool IsCancel { get; init; }
     public bool HasTotal { get; init; }
-    public bool Verified { get; init; }       // OCR ile birebir kontrol edildi
+    public bool Verified { get; init; }       // the items at their menu prices add up to the total
 
     public List<SaleLine> ToSaleLines() =>
         Items.Select((it, i) => new SaleLine
         {
             ExternalId = $"{Key}:{i}",
-            // receiptId = GIB fatura no (satisla ayni deger): refund UI buna gore cozer,
-            // iade POST'u receiptNo'ya bunu koyar.
+            // The printed number, the same on a sale and on its void, or the key when none was read.
             ReceiptId  = Number ?? Key,
             Name = it.Name,
             Qty  = IsCancel ? -Math.Abs(it.Qty) : it.Qty,
