@@ -132,16 +132,16 @@ public static class DigitReader
     {
         var min = int.MaxValue;
         var max = -1;
-        for (var x = 0; x < img.Height; x++)
+        for (var y = 0; y < img.Height; y++)
         {
-            for (var y = 0; y < img.Width; y++)
+            for (var x = 0; x < img.Width; x++)
             {
-                if (!img[y, x])
+                if (!img[x, y])
                 {
                     continue;
                 }
-                min = Math.Min(min, y);
-                max = Math.Max(max, y + 1);
+                min = Math.Min(min, x);
+                max = Math.Max(max, x + 1);
             }
         }
         return (min, max);
@@ -162,9 +162,9 @@ public static class DigitReader
                 var count = 0;
                 for (var ky = 0; ky < 3; ky++)
                 {
-                    for (var tx = 0; tx < 3; tx++)
+                    for (var kx = 0; kx < 3; kx++)
                     {
-                        var px = (int)Math.Floor(left + (x + (tx + 0.5f) / 3f) * h / G);
+                        var px = (int)Math.Floor(left + (x + (kx + 0.5f) / 3f) * h / G);
                         var py = (int)Math.Floor(top + (y + (ky + 0.5f) / 3f) * h / G);
                         if (px >= x1 && px < x2 && py >= Math.Max(0, y1) && py < Math.Min(img.Height, y2)
                             && px >= 0 && px < img.Width && img[px, py])
