@@ -26,7 +26,7 @@ public static class EscPos
                 r.TextLines.Add(line.ToArray());
             line.Clear();
         }
-        void endText()
+        void endImages()
         {
             if (band is not null && !band.IsBlank) r.Images.Add(band);
             if (raster is not null && !raster.IsBlank) r.Images.Add(raster);
@@ -52,7 +52,7 @@ public static class EscPos
                 default:
                     if (b >= 0x20)
                     {
-                        if (band is not null || raster is not null) endText();
+                        if (band is not null || raster is not null) endImages();
                         line.Add(b);
                     }
                     p++;
@@ -60,7 +60,7 @@ public static class EscPos
             }
         }
         endLine();
-        endText();
+        endImages();
         return r;
 
         // ESC commands
@@ -79,9 +79,9 @@ public static class EscPos
                 case 0x24 or 0x5C: return p + 4;
                 case 0x70: return p + 5;
                 case 0x26: // ESC &: user-defined characters
-                    int h = U8(p + 2), y = U8(p + 3), x2 = U8(p + 4), n = p + 5;
-                    for (var c = y; c <= x2 && n < d.Length; c++)
-                        n += 1 + h * U8(n);
+                    int bytesHigh = U8(p + 2), first = U8(p + 3), last = U8(p + 4), n = p + 5;
+                    for (var c = first; c <= last && n < d.Length; c++)
+                        n += 1 + bytesHigh * U8(n);
                     return n;
                 case 0x2A: // ESC *: bit image, column by column
                     var m = U8(p + 2);
@@ -93,7 +93,7 @@ public static class EscPos
                     var bits = 8 * nb;
                     if (band is null || band.Width != w)
                     {
-                        endText();
+                        endImages();
                         band = new MonoImage(w, 0);
                     }
                     var dy0 = band.Grow(bits);
@@ -121,7 +121,7 @@ public static class EscPos
                 case 0x56: // GS V: cut
                     var cutType = U8(p + 2);
                     endLine();
-                    endText();
+                    endImages();
                     return cutType is 'A' or 'a' or 'B' or 'b' or 'g' or 'h' ? p + 4 : p + 3;
                 case 0x76 when U8(p + 2) == 0x30: // ESC/POS Raster = GSv0
                     var wB = U16(p + 4);
@@ -191,7 +191,7 @@ public static class EscPos
             var width = wB * 8;
             if (raster is null || raster.Width != width)
             {
-                endText();
+                endImages();
                 raster = new MonoImage(width, 0);
             }
             var dy0 = raster.Grow(h);
