@@ -18,7 +18,7 @@ public static class ReceiptOcr
     private static readonly object Gate = new();
     private static TesseractEngine? engine;
 
-    // Thinness at or below which a DigitReader read is trusted for a word
+    // Match error at or below which a DigitReader read is trusted for a word
     // Tesseract read without any digit; PELVITOR_DIGIT_STRICT overrides it.
     private static readonly float StrictMatch = float.TryParse(
         Environment.GetEnvironmentVariable("PELVITOR_DIGIT_STRICT"),
@@ -188,11 +188,11 @@ public static class ReceiptOcr
         }
 
         // Every token is read by DigitReader too; a read counts only where
-        // the word already carries a digit or the read is thin enough.
+        // the word already carries a digit or the read is close enough.
         var rows = new List<List<(string Text, int X1, int X2, bool Digit, int Y1, int Y2)>>();
         foreach (var words in found.Where(l => l.Count > 0))
         {
-            List<(string Text, int Y, int Height, float Thinness)?> reads = words
+            List<(string Text, int Y, int Height, float Error)?> reads = words
                 .Select(w => DigitReader.Read(image, Unscale(w.Box.X1), Unscale(w.Box.Y1),
                     Unscale(w.Box.X2), Unscale(w.Box.Y2), null))
                 .Select((r, i) => Accepts(words[i].Text, r) ? r : null)
@@ -230,14 +230,14 @@ public static class ReceiptOcr
         var result = new List<(int Top, int Bottom, string Text)>();
         foreach (var line in rows.Where(l => l.Count > 0))
         {
-            var embedded = line.OrderByDescending(w => w.X2).ToList();
+            var rightToLeft = line.OrderByDescending(w => w.X2).ToList();
             var sb = new System.Text.StringBuilder();
-            for (var i = 0; i < embedded.Count; i++)
+            for (var i = 0; i < rightToLeft.Count; i++)
             {
-                var w = embedded[i];
-                var gap = i == 0 ? 0 : embedded[i - 1].X1 - w.X2;
+                var w = rightToLeft[i];
+                var gap = i == 0 ? 0 : rightToLeft[i - 1].X1 - w.X2;
                 // Digit fragments that nearly touch are one number.
-                if (i > 0 && w.Digit && embedded[i - 1].Digit && gap < 10 * scale)
+                if (i > 0 && w.Digit && rightToLeft[i - 1].Digit && gap < 10 * scale)
                     sb.Insert(sb.ToString().LastIndexOf(' ') + 1, w.Text);
                 else
                 {
@@ -256,10 +256,10 @@ public static class ReceiptOcr
 
     /// <summary>
     /// A DigitReader read counts when the word already carries a digit or
-    /// the read is thin enough.
+    /// the read is close enough.
     /// </summary>
-    internal static bool Accepts(string word, (string Text, int Y, int Height, float Thinness)? r) =>
-        r is not null && (word.Any(char.IsDigit) || r.Value.Thinness <= StrictMatch);
+    internal static bool Accepts(string word, (string Text, int Y, int Height, float Error)? r) =>
+        r is not null && (word.Any(char.IsDigit) || r.Value.Error <= StrictMatch);
 
     public static System.Drawing.Bitmap ToBitmap(MonoImage image, int scale)
     {
