@@ -201,7 +201,7 @@ public static class ReceiptParser
                 if ((" " + form + " ").Contains(" " + key + " "))
                 {
                     // exact: a longer name outranks any shorter exact match
-                    double exact = 1 + key.Length / 1000.0;
+                    double exact = WholeWordScore + key.Length / 1000.0;
                     if (exact > bestScore) { best = m; bestScore = exact; }
                     continue;
                 }
@@ -276,13 +276,13 @@ public static class ReceiptParser
         if (QuantityIn(normLine) is { } q) Add(q);
         foreach (Match n in NumberRe.Matches(normLine))
         {
-            if (ParseNum(n.Value) is >= 1000) continue;   // a price is never a quantity
+            if (ParseNum(n.Value) is >= PriceFloor) continue;   // a price is never a quantity
             foreach (var ch in n.Value) if (ch is >= '1' and <= '9') Add(ch - '0');
         }
         return result;
     }
 
-    private const int PriceFloorDefault = 1000;
+    private const int PriceFloor = 1000;
 
     /// <summary>
     /// The line's price: its largest number of at least 1000. When one or two
@@ -291,12 +291,11 @@ public static class ReceiptParser
     /// </summary>
     private static decimal? LinePrice(string normLine)
     {
-        int floor = PriceFloorDefault;
         decimal? best = null;
         foreach (Match n in NumberRe.Matches(normLine))
         {
             var v = ParseNum(n.Value);
-            if (v >= floor && (best == null || v > best)) best = v;
+            if (v >= PriceFloor && (best == null || v > best)) best = v;
         }
         Match pre = Regex.Match(normLine, @"(?<![\d,])(\d{1,2})(\d{3}(?:[,٬]\d{3})+)(?![\d,٬])");
         if (pre.Success && ParseNum(pre.Groups[2].Value) is { } p) best = p;
@@ -316,7 +315,7 @@ public static class ReceiptParser
             foreach (Match n in NumberRe.Matches(l))
             {
                 var v = ParseNum(n.Value);
-                if (v is >= 1000 && (best == null || v > best)) best = v;
+                if (v is >= PriceFloor && (best == null || v > best)) best = v;
             }
         }
         return best;
@@ -379,7 +378,7 @@ public static class ReceiptParser
     private static bool LooksLikeItem(string normLine) =>
         !SkipWords.IsMatch(normLine)
         && Regex.Matches(normLine, @"\p{L}").Count >= 3
-        && NumberRe.Matches(normLine).Cast<Match>().Any(n => ParseNum(n.Value) >= 1000);
+        && NumberRe.Matches(normLine).Cast<Match>().Any(n => ParseNum(n.Value) >= PriceFloor);
 
     /// <summary>
     /// Detects a menu priced in toman on a receipt printed in rial: counts the
