@@ -56,8 +56,7 @@ public static class ReceiptParser
         TotalPattern + "|" + Loose(@"کل\s*فاکتور") + "|sum", RegexOptions.IgnoreCase);
     private static readonly Regex SkipWords = new(
         Loose("جمع|مجموع|قابل\\s*پرداخت|مبلغ|تخفیف|مالیات|ارزش\\s*افزوده|سرویس|پرداخت|نقدی|باقی|تاریخ|ساعت|تلفن|آدرس|نشانی|صندوقدار|فیش|فاکتور|شماره|سفارش|مشتری|ممنون") +
-        @"|کارت|کاربر|میز|خوش|اینستاگرام|www|http|total|tax|cash|change" +
-        @"|جمع|مجموع|قابل\s*پرداخت|مبلغ|تخفیف|مالیات|ارزش\s*افزوده|سرویس|پرداخت|نقدی|کارت|باقی|تاریخ|ساعت|تلفن|آدرس|نشانی|صندوقدار|کاربر|فیش|فاکتور|شماره|میز|سفارش|مشتری|ممنون|خوش|اینستاگرام|www|http|total|tax|cash|change",
+        @"|کارت|کاربر|میز|خوش|اینستاگرام|www|http|total|tax|cash|change",
         RegexOptions.IgnoreCase);
 
     /// <summary>A number as the till writes it: thousands-grouped with a comma
