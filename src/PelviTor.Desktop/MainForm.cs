@@ -352,7 +352,7 @@ public sealed class MainForm : Form
         reprintItem.Visible = bridge.UnprintedCount > 0;
         var done = bridge.UnprintedCount == 0;
         tray.ShowBalloonTip(5000, "دپوسمارت · چاپگر رسید",
-            done ? Ui.Fa((long)printed) + " رسید چاپ شد." : "چاپگر هنوز جواب نمی\u200Cدهد. روشن و وصل بودنش را بررسی کن.",
+            done ? Ui.Fa(printed) + " رسید چاپ شد." : "چاپگر هنوز جواب نمی\u200Cدهد. روشن و وصل بودنش را بررسی کن.",
             done ? ToolTipIcon.Info : ToolTipIcon.Warning);
     }
 
@@ -365,7 +365,7 @@ public sealed class MainForm : Form
 
         var branch = syncer?.Config?.Branch ?? "";
         var last = s.LastSent is DateTime sent ? $" · آخرین ارسال {sent:HH:mm}" : "";
-        var today = s.SentToday > 0 ? " · امروز " + Ui.Fa((long)s.SentToday) + " قلم" : "";
+        var today = s.SentToday > 0 ? " · امروز " + Ui.Fa(s.SentToday) + " قلم" : "";
         posLabel.Text = $"صندوق {branch}: {s.Message}{last}{today}";
         posLabel.ForeColor = s.State switch
         {
