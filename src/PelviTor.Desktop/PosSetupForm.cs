@@ -809,8 +809,7 @@ public sealed class PosSetupForm : Form
         if (name.Length == 0) { ShowPrinterState(); return; }
         await Busy(async () =>
         {
-            Func<PrinterSetup.Result> work = () => PrinterSetup.Install(name, 9100);
-            var r = await Task.Run(work);
+            var r = await Task.Run(() => PrinterSetup.Install(name, PrinterBridge.DefaultPort));
             if (!r.Ok)
             {
                 Say(testResult, "نصب نشد: " + r.Message, Ui.Danger);
@@ -829,8 +828,7 @@ public sealed class PosSetupForm : Form
         if (name.Length == 0 || !PrinterSetup.IsInstalled(name)) { ShowPrinterState(); return; }
         await Busy(async () =>
         {
-            Func<PrinterSetup.Result> work = () => PrinterSetup.Remove(name, originalPort);
-            var r = await Task.Run(work);
+            var r = await Task.Run(() => PrinterSetup.Remove(name, originalPort));
             Say(testResult, r.Ok ? "✓ چاپگر مثل قبل مستقیم چاپ می‌کند (valnenex دیگر رسیدها را نمی‌خواند)." : "انجام نشد: " + r.Message, r.Ok ? Ui.Ok : Ui.Danger);
         });
         ShowPrinterState();
