@@ -254,7 +254,7 @@ public static class DigitReader
             var gd = Distance(grid, hit!.Grid);
             if (gd > 0.09) return null;
             worst = Math.Max(worst, gd);
-            output.Append(hit!.Ch switch { >= '۰' and <= '۹' => (char)('0' + (hit.Ch - '۰')), '٬' => ',', _ => hit.Ch });
+            output.Append(hit.Ch switch { >= '۰' and <= '۹' => (char)('0' + (hit.Ch - '۰')), '٬' => ',', _ => hit.Ch });
         }
         var text = output.ToString().Trim(',');
         return text.All(c => c is < '0' or > '9') ? null : (text, top, height, worst);

@@ -35,7 +35,7 @@ public sealed class PrinterBridge : IDisposable
     public PrinterBridge(PosSource source, string storeDir, Func<byte[], Task>? forward = null)
     {
         realPrinter  = source.ForwardTo ?? source.Printer ?? "";
-        port         = source.Port is > 0 and < 65536 ? source.Port!.Value : DefaultPort;
+        port         = source.Port is > 0 and < 65536 ? source.Port.Value : DefaultPort;
         requireTotal = source.RequireTotal ?? true;
         dir          = storeDir;
         forwardOverride = forward;
