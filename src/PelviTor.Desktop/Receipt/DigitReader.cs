@@ -54,9 +54,9 @@ public static class DigitReader
             {
                 var probe = fa ? "۱۲۳۴۵۶۷۸۹" : "123456789";
                 var band0 = Band(name, 100f, probe);
-                if (band0 is null || band0.Value.Item2 - band0.Value.Item1 < 10)
+                if (band0 is null || band0.Value.Bottom - band0.Value.Top < 10)
                     continue;
-                var size = 100f * h / (band0.Value.Item2 - band0.Value.Item1);
+                var size = 100f * h / (band0.Value.Bottom - band0.Value.Top);
                 var band = Band(name, size, probe);
                 if (band is null) continue;
                 var glyphs = fa ? "۰۱۲۳۴۵۶۷۸۹٬/:×" : "0123456789,/:×x";
@@ -66,8 +66,8 @@ public static class DigitReader
                     var img = Draw(name, size, ch.ToString(), out _);
                     if (img.IsBlank) continue;
                     var (gx1, gx2) = InkColumns(img);
-                    t.Add(new Glyph(ch, GridOf(img, gx1, gx2, band.Value.Item1,
-                        band.Value.Item2 - band.Value.Item1)));
+                    t.Add(new Glyph(ch, GridOf(img, gx1, gx2, band.Value.Top,
+                        band.Value.Bottom - band.Value.Top)));
                 }
             }
             Cache[h] = t;
@@ -75,7 +75,7 @@ public static class DigitReader
         }
     }
 
-    private static (int, int)? Band(string font, float size, string digits)
+    private static (int Top, int Bottom)? Band(string font, float size, string digits)
     {
         var top = int.MaxValue;
         var bot = int.MinValue;
@@ -193,14 +193,14 @@ public static class DigitReader
     /// <summary>Reads a row of glyphs as text.
     /// Null when a glyph does not match or no digit is found.</summary>
     public static (string text, int top, int height, float error)? Read(
-        MonoImage img, int x1, int y1, int x2, int y2, (int, int)? band = null)
+        MonoImage img, int x1, int y1, int x2, int y2, (int Top, int Height)? band = null)
     {
         x1 = Math.Max(0, x1 - 1);
         y1 = Math.Max(0, y1 - 1);
         x2 = Math.Min(img.Width, x2 + 1);
         y2 = Math.Min(img.Height, y2 + 1);
         if (x2 - x1 < 2 || y2 - y1 < 4) return null;
-        var cols = new List<(int a, int b, int t, int e)>();
+        var cols = new List<(int X1, int X2, int Top, int Bottom)>();
         var run = -1;
         for (var x = x1; x <= x2; x++)
         {
@@ -223,33 +223,33 @@ public static class DigitReader
             }
         }
         if (cols.Count == 0 || cols.Count > 14) return null;
-        int tallest = cols.Max(g => g.e - g.t);
+        int tallest = cols.Max(g => g.Bottom - g.Top);
         int top;
         int height;
-        if (band is { } b && tallest < b.Item2 * 0.6)
+        if (band is { } b && tallest < b.Height * 0.6)
         {
             (top, height) = b;
         }
         else
         {
             if (tallest < 6) return null;
-            var full = cols.Where(g => g.e - g.t >= tallest * 0.6).ToList();
-            if (full.Min(g => g.e - g.t) * 1.3 < tallest) return null;
-            top = full.Min(g => g.t);
-            height = full.Max(g => g.e) - top;
+            var full = cols.Where(g => g.Bottom - g.Top >= tallest * 0.6).ToList();
+            if (full.Min(g => g.Bottom - g.Top) * 1.3 < tallest) return null;
+            top = full.Min(g => g.Top);
+            height = full.Max(g => g.Bottom) - top;
         }
         if (height < 6) return null;
-        if (cols.Any(g => g.b - g.a > height * 1.3))
+        if (cols.Any(g => g.X2 - g.X1 > height * 1.3))
             return null;
         var templates = Templates(height);
         if (templates.Count == 0) return null;
         var output = new System.Text.StringBuilder();
         var worst = 0f;
-        foreach (var c in cols.OrderByDescending(g => g.a).Reverse())
+        foreach (var c in cols.OrderByDescending(g => g.X1).Reverse())
         {
             var ty = Math.Min(y1, top);
             var tb = Math.Max(y2, top + height);
-            var grid = GridOf(img, c.a, c.b, top, height, ty, tb);
+            var grid = GridOf(img, c.X1, c.X2, top, height, ty, tb);
             var hit = templates.MinBy(t => Distance(grid, t.Grid));
             var gd = Distance(grid, hit!.Grid);
             if (gd > 0.09) return null;
