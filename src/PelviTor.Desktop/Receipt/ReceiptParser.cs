@@ -360,17 +360,20 @@ public static class ReceiptParser
         ((MenuName Menu, decimal Qty)? hit, double score) best = (null, 0.5);
         foreach (var (menuEntry, k) in menu)
         {
-            if (menuEntry.Price <= 0 || price % menuEntry.Price != 0) continue;
-            // the remainder check above makes this a whole number
-            var q = price / menuEntry.Price;
-            if (q < 1 || q > 50) continue;
-            if (candidates.Count > 0 && !candidates.Contains(q)) continue;
+            if (menuEntry.Price <= 0 || WholeQuantity(price, menuEntry.Price, candidates) is not { } q) continue;
             var k2 = k.Replace(" ", "");
             double s = 1 - (double)Distance(key, k2) / Math.Max(key.Length, k2.Length);
             if (s >= best.score) best = ((menuEntry, q), s);
         }
         return best.hit;
     }
+
+    /// <summary>The whole quantity from 1 to 50 at which <paramref name="unit"/>
+    /// makes up <paramref name="price"/>, provided the line supports it (any,
+    /// when the line shows no quantity).</summary>
+    private static decimal? WholeQuantity(decimal price, decimal unit, List<decimal> candidates) =>
+        price % unit == 0 && price / unit is >= 1 and <= 50 and var q
+            && (candidates.Count == 0 || candidates.Contains(q)) ? q : null;
 
     /// <summary>An item line has no non-item keyword, at least three letters
     /// and a figure of at least 1000.</summary>
@@ -396,9 +399,7 @@ public static class ReceiptParser
                 var m = Match(lines[i], menu).Menu;
                 if (m is null || m.Price <= 0) continue;
                 var rest = norm[i].Replace(Normalize(m.Name), " ");
-                if (LinePrice(rest) is not { } price || price % (m.Price * factor) != 0) continue;
-                var q = price / (m.Price * factor);
-                if (q >= 1 && q <= 50 && QuantityCandidates(rest) is var c && (c.Count == 0 || c.Contains(q))) fits++;
+                if (LinePrice(rest) is { } price && WholeQuantity(price, m.Price * factor, QuantityCandidates(rest)) is not null) fits++;
             }
             return fits;
         }
